@@ -1,0 +1,9 @@
+namespace Wolf {
+    public enum LogLevel {
+        Info,
+        Noise,
+        Warning,
+        Error,
+        Exception
+    }
+}

@@ -1,0 +1,9 @@
+namespace Wolf
+{
+    public enum ScheduleKind
+    {
+        Restart,
+        Backup,
+        Message
+    }
+}
