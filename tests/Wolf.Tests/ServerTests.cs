@@ -89,6 +89,15 @@ namespace Wolf.Tests
                     Assert.Equal("1.0.0", update.version);
                     HttpStatusCode code;
                     Assert.Equal(update.sha, ChunkStore.HashOf(Get(update.url, out code)));
+
+                    string mine = tmp.File("player/WolfLauncher.exe", "старый лаунчер");
+                    Assert.True(LauncherUpdate.IsNewer(update, mine));
+                    string staged = LauncherUpdate.Download(update, mine, null, 5000);
+                    Assert.True(LauncherUpdate.ApplyStaged(mine, staged, null));
+                    Assert.Equal(update.sha, ChunkStore.HashOfFile(mine));
+                    Assert.False(LauncherUpdate.IsNewer(update, mine));
+                    LauncherUpdate.CleanStaging(mine);
+                    Assert.Equal(new[] { mine }, Directory.GetFiles(tmp.Sub("player")));
                 }
 
                 using (var run = new ServerRun(tmp.Sub("srv"), tmp.Sub("home"), port))

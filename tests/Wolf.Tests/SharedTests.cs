@@ -131,7 +131,7 @@ namespace Wolf.Tests
         }
 
         [Fact]
-        public void ClientRootFollowsSteamLibraries()
+        public void SteamFolderGivesGameAndAccount()
         {
             using (var tmp = new TempDir())
             using (var key = Registry.CurrentUser.CreateSubKey(@"Software\Valve\Steam"))
@@ -149,6 +149,11 @@ namespace Wolf.Tests
                     string game = tmp.File("Library 2/steamapps/common/7 Days To Die/7DaysToDie.exe", "");
                     Assert.Equal(Path.GetDirectoryName(game), GamePaths.ClientRoot(null));
                     Assert.Equal(Path.Combine(Path.GetDirectoryName(game), "Mods"), GamePaths.ClientModsDir(GamePaths.ClientRoot(null)));
+
+                    Assert.Equal("", ModSync.DetectSteamId());
+                    tmp.File("Steam/config/loginusers.vdf", "\"users\"\n{\n\t\"76561198000000001\"\n\t{\n\t\t\"AccountName\"\t\t\"old\"\n\t\t\"MostRecent\"\t\t\"0\"\n\t\t\"Timestamp\"\t\t\"1700000000\"\n\t}\n" +
+                        "\t\"76561198000000002\"\n\t{\n\t\t\"AccountName\"\t\t\"wolf\"\n\t\t\"MostRecent\"\t\t\"1\"\n\t\t\"Timestamp\"\t\t\"1600000000\"\n\t}\n}\n");
+                    Assert.Equal("76561198000000002", ModSync.DetectSteamId());
                 }
                 finally
                 {
