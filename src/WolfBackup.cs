@@ -227,7 +227,7 @@ namespace Wolf
                     foreach (var e in arc.Entries)
                     {
                         if (e.FullName.Equals("_wolfbackup.txt", StringComparison.OrdinalIgnoreCase)) continue;
-                        string target = Path.GetFullPath(Path.Combine(dest, e.FullName.Replace('/', '\\')));
+                        string target = Path.GetFullPath(Path.Combine(dest, e.FullName.Replace('/', Path.DirectorySeparatorChar)));
                         if (!target.StartsWith(Path.GetFullPath(dest), StringComparison.OrdinalIgnoreCase))
                             continue; // защита от путей вне папки мира
                         if (string.IsNullOrEmpty(e.Name)) { Directory.CreateDirectory(target); continue; }

@@ -7,7 +7,8 @@ using System.Text.RegularExpressions;
 namespace Wolf
 {
     /// <summary>
-    /// WolfServer: публикует папку Mods сервера как набор модов и раздаёт его лаунчерам по HTTP.
+    /// WolfServer: публикует папку Mods сервера как набор модов, раздаёт его лаунчерам по HTTP
+    /// и присматривает за выделенным сервером.
     /// </summary>
     public static class Program
     {
@@ -67,8 +68,11 @@ namespace Wolf
                 return 1;
             }
             log.Add("WolfServer " + WolfInfo.Version + " раздаёт набор на порту " + port + "; Enter - выход");
+            var dedicated = new DedicatedHost(root, home, config, log);
+            dedicated.Start();
 
             Console.ReadLine();
+            dedicated.Stop();
             http.Stop();
             log.Add("WolfServer остановлен");
             return 0;
