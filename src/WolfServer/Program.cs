@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
 using System.Reflection;
@@ -44,7 +45,7 @@ namespace Wolf
                 Vk = config.Get("ServerWebsiteURL", ""),
                 Version = manifest.version,
                 Built = entry == null ? "" : entry.built,
-                Changes = entry == null ? new System.Collections.Generic.List<string>() : entry.changes
+                Changes = entry == null ? new List<string>() : entry.changes
             };
 
             var http = new MiniHttp();
@@ -134,7 +135,7 @@ namespace Wolf
                 string version = "";
                 try { version = AssemblyName.GetAssemblyName(exe).Version.ToString(3); } catch { }
                 string note = Path.Combine(folder, "note.txt");
-                ctx.Ok(new System.Collections.Generic.Dictionary<string, object>
+                ctx.Ok(new Dictionary<string, object>
                 {
                     { "size", new FileInfo(exe).Length },
                     { "sha256", ChunkStore.HashOfFile(exe) },
