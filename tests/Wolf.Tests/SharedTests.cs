@@ -53,7 +53,7 @@ namespace Wolf.Tests
         {
             using (var tmp = new TempDir())
             {
-                tmp.File("Mods/B-Mod/ModInfo.xml", "<xml><Version>2.1</Version></xml>");
+                tmp.File("Mods/B-Mod/ModInfo.xml", "<xml><Name value=\"B-Mod\" /><Version value=\"2.1\" /></xml>");
                 File.WriteAllBytes(tmp.Sub("Mods/B-Mod/big.bin"), Enumerable.Range(0, ChunkStore.ChunkSize + 10).Select(i => (byte)i).ToArray());
                 tmp.File("Mods/A mod/Config/items.xml", "<items/>");
                 var store = new ChunkStore(tmp.Sub("chunks"));

@@ -255,8 +255,6 @@ namespace Wolf.Launcher
             page.Controls.Add(lblModsCount);
 
             Panel serverCard = Theme.Card(0, 0, 960, 80);
-            serverCard.Dock = DockStyle.Top;
-            page.Controls.Add(serverCard);
 
             serverCard.Controls.Add(Theme.Label("Адрес сервера", 14, 10));
             txtUrl = Theme.Input(14, 34, 700);
@@ -271,6 +269,8 @@ namespace Wolf.Launcher
             Button openMods = Theme.Button("Открыть Mods", 874, 32, 82, 28, delegate { OpenFolder(settings.ModsDir); }, false);
             openMods.Anchor = AnchorStyles.Top | AnchorStyles.Right;
             serverCard.Controls.Add(openMods);
+            serverCard.Dock = DockStyle.Top;
+            page.Controls.Add(serverCard);
 
             return page;
         }

@@ -254,7 +254,7 @@ namespace Wolf
             {
                 XmlDocument doc = new XmlDocument();
                 doc.Load(info);
-                XmlNode v = doc.SelectSingleNode("//Version");
+                XmlNode v = doc.SelectSingleNode("//Version/@value") ?? doc.SelectSingleNode("//Version");
                 if (v != null && !string.IsNullOrWhiteSpace(v.InnerText))
                     return v.InnerText.Trim();
             }
