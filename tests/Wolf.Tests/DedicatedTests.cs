@@ -49,12 +49,14 @@ namespace Wolf.Tests
                 string srv = tmp.Sub("srv");
                 CopyServer(srv);
                 string players = tmp.File("srv/players.txt", "Wolf\n");
+                tmp.File("home/WolfServer/notify.json", "{\"telegramToken\": \"1:fake\", \"telegramChat\": \"1\"}");
                 Json.WriteFile(tmp.Sub("home/WolfServer/schedule.json"), new Dictionary<string, object> { { "tasks", new List<object> {
                     Every(ScheduleKind.Message, 10, "Волки, привет"), Every(ScheduleKind.Backup, 10, ""), Every(ScheduleKind.Restart, 30, "") } } }, true);
 
                 using (var run = new ServerRun(srv, tmp.Sub("home"), SharedTests.FreePort()))
                 {
                     Assert.True(run.WaitFor("зашёл игрок Wolf", 30), run.Output);
+                    Assert.True(run.WaitFor("уведомление не отправлено: telegram: ", 30), run.Output);
                     Assert.Contains("INF Started Telnet", run.Output);
                     Assert.DoesNotContain("Shader", run.Output);
                     var session = Json.Arr(Json.ReadFile(tmp.Sub("home/WolfServer/players.json")), "sessions").Cast<Dictionary<string, object>>().Single();

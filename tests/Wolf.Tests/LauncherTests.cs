@@ -51,6 +51,7 @@ namespace Wolf.Tests
                         }
                         Assert.Equal("моды обновлены", state.Text);
                         var list = (System.Windows.Forms.ListView)field("modList");
+                        Assert.Equal(Theme.BgInput, list.BackColor);
                         Assert.Equal(new[] { "Alpha 1.0 актуален", "Beta — актуален" },
                             list.Items.Cast<System.Windows.Forms.ListViewItem>().Select(it => it.SubItems[0].Text + " " + it.SubItems[1].Text + " " + it.SubItems[2].Text));
                         Assert.Contains("+ Alpha 1.0", ((System.Windows.Forms.RichTextBox)field("newsView")).Text);

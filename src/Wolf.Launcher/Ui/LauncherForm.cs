@@ -239,7 +239,7 @@ namespace Wolf.Launcher
         {
             TabPage page = NewTab("Моды");
 
-            modList = new ListView();
+            modList = Theme.StyleList(new ListView());
             modList.View = View.Details;
             modList.FullRowSelect = true;
             modList.Dock = DockStyle.Fill;

@@ -22,6 +22,7 @@ namespace Wolf
         readonly AutoResetEvent signal = new AutoResetEvent(false);
         Thread worker;
         volatile bool running;
+        volatile Action<string> log;
         public volatile string LastError = "";
         public volatile int FailedCount;
 
@@ -112,6 +113,7 @@ namespace Wolf
         public void SendAsync(string text, Action<string> log)
         {
             if (!Enabled || string.IsNullOrEmpty(text)) return;
+            this.log = log;
             lock (gate) queue.Enqueue(text);
             StartWorker();
             signal.Set();
@@ -133,7 +135,7 @@ namespace Wolf
                 lock (gate) { if (queue.Count > 0) text = queue.Dequeue(); }
                 if (text == null) { signal.WaitOne(5000); continue; }
                 string err;
-                if (!SendNow(text, out err)) { LastError = err; FailedCount++; }
+                if (!SendNow(text, out err)) { LastError = err; FailedCount++; if (log != null) log("уведомление не отправлено: " + err); }
             }
         }
 
