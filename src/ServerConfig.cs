@@ -47,7 +47,7 @@ namespace Wolf {
                 if (!m.Success) continue;
                 var p = new ConfigProp();
                 p.Name = m.Groups["name"].Value;
-                p.Value = m.Groups["value"].Value;
+                p.Value = System.Net.WebUtility.HtmlDecode(m.Groups["value"].Value);
                 p.LineIndex = i;
                 p.Key = p.Name.ToLowerInvariant();
 
@@ -97,7 +97,7 @@ namespace Wolf {
             Match m = PropRegex.Match(line);
             if (!m.Success) return false;
             Group g = m.Groups["value"];
-            lines[p.LineIndex] = line.Substring(0, g.Index) + v + line.Substring(g.Index + g.Length);
+            lines[p.LineIndex] = line.Substring(0, g.Index) + System.Security.SecurityElement.Escape(v) + line.Substring(g.Index + g.Length);
             p.Value = v;
             return true;
         }

@@ -78,6 +78,7 @@ namespace Wolf {
             try {
                 foreach (Process p in Process.GetProcessesByName("7DaysToDieServer")) {
                     try {
+                        if (p.Id == proc.Pid) continue;
                         string dir = null;
                         try { dir = Path.GetDirectoryName(p.MainModule.FileName); } catch { }
                         if (!string.IsNullOrEmpty(Root) && !string.IsNullOrEmpty(dir)) {
@@ -349,7 +350,7 @@ namespace Wolf {
         private int sweepTicks;
 
         private void TailLoop() {
-            while (tailRunning) {
+            while (tailRunning && tailer == Thread.CurrentThread) {
                 // re-check which log is live every ~3s, not per-chunk (WMI cost)
                 if (++sweepTicks >= 6) {
                     sweepTicks = 0;
@@ -370,15 +371,16 @@ namespace Wolf {
                     using (var fs = new FileStream(file, FileMode.Open, FileAccess.Read, FileShare.ReadWrite)) {
                         if (fs.Length < pos) pos = 0L;
                         fs.Seek(pos, SeekOrigin.Begin);
-                        using (var sr = new StreamReader(fs, Encoding.UTF8)) {
-                            string ln;
-                            while ((ln = sr.ReadLine()) != null) {
-                                pos += Encoding.UTF8.GetByteCount(ln) + Environment.NewLine.Length;
-                                Emit(ln);
-                            }
+                        var ln = new MemoryStream();
+                        int b;
+                        while ((b = fs.ReadByte()) >= 0) {
+                            if (b != '\n') { ln.WriteByte((byte)b); continue; }
+                            pos += ln.Length + 1;
+                            Emit(Encoding.UTF8.GetString(ln.ToArray()));
+                            ln.SetLength(0);
                         }
                     }
-                    lock (gate) logPosition = pos;
+                    lock (gate) if (currentLog == file) logPosition = pos;
                 } catch (IOException) {
                 } catch (Exception) {
                 }

@@ -69,11 +69,13 @@ namespace Wolf
                         string rel = f.Substring(worldDir.Length).TrimStart('\\', '/').Replace('\\', '/');
                         try
                         {
-                            var entry = arc.CreateEntry(rel, CompressionLevel.Optimal);
-                            using (var src = entry.Open())
                             using (var fin = new FileStream(f, FileMode.Open, FileAccess.Read,
                                 FileShare.ReadWrite | FileShare.Delete))
-                                fin.CopyTo(src);
+                            {
+                                var entry = arc.CreateEntry(rel, CompressionLevel.Optimal);
+                                using (var src = entry.Open())
+                                    fin.CopyTo(src);
+                            }
                         }
                         catch (IOException)
                         {
@@ -228,7 +230,7 @@ namespace Wolf
                     {
                         if (e.FullName.Equals("_wolfbackup.txt", StringComparison.OrdinalIgnoreCase)) continue;
                         string target = Path.GetFullPath(Path.Combine(dest, e.FullName.Replace('/', Path.DirectorySeparatorChar)));
-                        if (!target.StartsWith(Path.GetFullPath(dest), StringComparison.OrdinalIgnoreCase))
+                        if (!target.StartsWith(Path.GetFullPath(dest).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase))
                             continue; // защита от путей вне папки мира
                         if (string.IsNullOrEmpty(e.Name)) { Directory.CreateDirectory(target); continue; }
                         Directory.CreateDirectory(Path.GetDirectoryName(target));
@@ -240,10 +242,10 @@ namespace Wolf
             catch (Exception ex) { error = ex.Message; return false; }
         }
 
-        public void Delete(BackupItem item)
+        public bool Delete(BackupItem item)
         {
-            try { if (item != null && File.Exists(item.File)) File.Delete(item.File); }
-            catch { }
+            try { if (item != null && File.Exists(item.File)) File.Delete(item.File); return true; }
+            catch { return false; }
         }
 
         public long TotalSize()

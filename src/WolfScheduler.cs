@@ -121,7 +121,7 @@ namespace Wolf
                 foreach (var t in tasks) arr.Add(t.ToJson());
             var root = new Dictionary<string, object> { { "tasks", arr } };
             try { Json.WriteFile(storePath, root, true); }
-            catch { }
+            catch (Exception ex) { if (OnEvent != null) OnEvent("расписание не сохранено: " + ex.Message); }
         }
 
         public void Load()

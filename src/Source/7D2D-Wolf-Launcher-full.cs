@@ -95,8 +95,8 @@ namespace Wolf
                 var tk = new ProcessStartInfo("taskkill.exe", "/F /T /PID " + p.Id.ToString(System.Globalization.CultureInfo.InvariantCulture));
                 tk.UseShellExecute = false;
                 tk.CreateNoWindow = true;
-                Process.Start(tk);
-                if (!p.WaitForExit(4000)) p.Kill();
+                using (Process.Start(tk))
+                    if (!p.WaitForExit(4000)) p.Kill();
             }
             catch
             {
@@ -207,9 +207,10 @@ namespace Wolf
         {
             banner = "";
             Disconnect();
+            TcpClient c = null;
             try
             {
-                var c = new TcpClient();
+                c = new TcpClient();
                 var ar = c.BeginConnect(host, port, null, null);
                 if (!ar.AsyncWaitHandle.WaitOne(timeoutMs))
                 {
@@ -241,7 +242,7 @@ namespace Wolf
                 }
                 return true;
             }
-            catch (Exception ex) { banner = ex.Message; Disconnect(); return false; }
+            catch (Exception ex) { banner = ex.Message; if (c != null) c.Close(); Disconnect(); return false; }
         }
 
         public void Disconnect()

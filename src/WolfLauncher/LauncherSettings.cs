@@ -68,8 +68,7 @@ namespace Wolf
 
         public void Save(string file)
         {
-            try { Json.WriteFile(file, ToJson(), true); }
-            catch { }
+            Json.WriteFile(file, ToJson(), true);
         }
     }
 }

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.Globalization;
 using System.IO;
+using System.IO.Compression;
 using System.Linq;
 using System.Text.RegularExpressions;
 using System.Threading;
@@ -48,8 +49,21 @@ namespace Wolf.Tests
             {
                 string srv = tmp.Sub("srv");
                 CopyServer(srv);
+                using (var tail = new ServerController())
+                {
+                    var lines = new List<string>();
+                    tail.OnLogLine += l => { lock (lines) lines.Add(l); };
+                    string file = tmp.File("tail/output_log_dedi__1.txt", "первая\r\nвтор");
+                    tail.WatchLog(file);
+                    Thread.Sleep(1500);
+                    File.AppendAllText(file, "ая\r\n");
+                    Thread.Sleep(1500);
+                    lock (lines) Assert.Equal(new[] { "первая", "вторая" }, lines);
+                }
                 string players = tmp.File("srv/players.txt", "Wolf\n");
                 tmp.File("home/WolfServer/notify.json", "{\"telegramToken\": \"1:fake\", \"telegramChat\": \"1\"}");
+                tmp.File("home/WolfServer/players.json", "{\"players\": 1, \"sessions\": [{\"key\": \"Old\", \"name\": \"Old\", " +
+                    "\"joined\": \"2026-01-01 10:00:00\", \"seen\": \"2026-01-01 10:05:00\", \"active\": true}]}");
                 Json.WriteFile(tmp.Sub("home/WolfServer/schedule.json"), new Dictionary<string, object> { { "tasks", new List<object> {
                     Every(ScheduleKind.Message, 10, "Волки, привет"), Every(ScheduleKind.Backup, 10, ""), Every(ScheduleKind.Restart, 30, "") } } }, true);
 
@@ -59,7 +73,9 @@ namespace Wolf.Tests
                     Assert.True(run.WaitFor("уведомление не отправлено: telegram: ", 30), run.Output);
                     Assert.Contains("INF Started Telnet", run.Output);
                     Assert.DoesNotContain("Shader", run.Output);
-                    var session = Json.Arr(Json.ReadFile(tmp.Sub("home/WolfServer/players.json")), "sessions").Cast<Dictionary<string, object>>().Single();
+                    var stored = Json.ReadFile(tmp.Sub("home/WolfServer/players.json"));
+                    Assert.Equal(300, Json.Long(stored, "seconds", 0));
+                    var session = Json.Arr(stored, "sessions").Cast<Dictionary<string, object>>().First();
                     Assert.Equal("Wolf", Json.Str(session, "name", ""));
                     Assert.True(Json.Bool(session, "active", false));
 
@@ -75,6 +91,9 @@ namespace Wolf.Tests
                     Assert.True(backups.Restore(zip, tmp.Sub("restored"), out error), error);
                     Assert.Equal(File.ReadAllText(Path.Combine(srv, "UserData/Saves/Navezgane/WolfTest/Region/r.0.0.7rg")),
                         File.ReadAllText(tmp.Sub("restored/Navezgane/WolfTest/Region/r.0.0.7rg")));
+                    using (new FileStream(Path.Combine(srv, "UserData/Saves/Navezgane/WolfTest/main.ttw"), FileMode.Open, FileAccess.Read, FileShare.None))
+                    using (var arc = ZipFile.OpenRead(backups.BackupWorld(Path.Combine(srv, "UserData/Saves"), "Navezgane", "", null)))
+                        Assert.Null(arc.GetEntry("WolfTest/main.ttw"));
 
                     for (int i = 0; i < 600 && Count(run.Output, "сервер запущен, PID") < 2; i++) Thread.Sleep(100);
                     Assert.Contains("World saved", run.Output);

@@ -56,6 +56,14 @@ namespace Wolf.Tests
                             list.Items.Cast<System.Windows.Forms.ListViewItem>().Select(it => it.SubItems[0].Text + " " + it.SubItems[1].Text + " " + it.SubItems[2].Text));
                         Assert.Contains("+ Alpha 1.0", ((System.Windows.Forms.RichTextBox)field("newsView")).Text);
                         Assert.Equal("бета", File.ReadAllText(tmp.Sub("game/Mods/Beta/b.txt")));
+
+                        Func<System.Windows.Forms.Control, IEnumerable<System.Windows.Forms.Control>> all = null;
+                        all = c => c.Controls.Cast<System.Windows.Forms.Control>().SelectMany(k => new[] { k }.Concat(all(k)));
+                        var rootBox = all(form).OfType<System.Windows.Forms.TextBox>().Single(b => b.Text == tmp.Sub("game"));
+                        rootBox.Text = tmp.Sub("game2");
+                        typeof(System.Windows.Forms.Control).GetMethod("OnLeave", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)
+                            .Invoke(rootBox, new object[] { EventArgs.Empty });
+                        Assert.Equal(GamePaths.ClientModsDir(tmp.Sub("game2")), Json.Str(Json.ReadFile(tmp.Sub("config/WolfLauncher/settings.json")), "modsDir", ""));
                         form.Close();
                     }
                 }

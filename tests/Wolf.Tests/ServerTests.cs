@@ -33,14 +33,20 @@ namespace Wolf.Tests
             using (var tmp = new TempDir())
             {
                 tmp.File("srv/serverconfig.xml", ConfigXml);
+                var config = new ServerConfig();
+                config.Load(tmp.Sub("srv/serverconfig.xml"));
+                config.Set("ServerDescription", "PvE & \"друзья\"");
+                string error;
+                Assert.True(config.Save(out error), error);
                 tmp.File("srv/Mods/Alpha/ModInfo.xml", "<xml><Version>1.0</Version></xml>");
                 string items = tmp.File("srv/Mods/Alpha/Config/items.xml", "<items/>");
                 tmp.File("srv/Mods/Beta/b.txt", "бета");
+                tmp.File("srv/Mods/Beta/secret.txt", "x");
                 tmp.File("srv/Mods/ServerSide/s.dll", "server only");
                 tmp.File("srv/Mods/Zipp0o's-AntiCheat/AntiCheatConfig.xml",
                     "<config><property name=\"ServerOnlyMods\" value=\"ServerSide, Zipp0o's-AntiCheat\"/></config>");
                 tmp.File("srv/Mods/Private/p.txt", "x");
-                tmp.File("home/WolfServer/exclude.txt", "# свои исключения\nPrivate\n");
+                tmp.File("home/WolfServer/exclude.txt", "# свои исключения\nPrivate\nBeta/secret.txt\n");
                 int port = SharedTests.FreePort();
 
                 using (var run = new ServerRun(tmp.Sub("srv"), tmp.Sub("home"), port))
@@ -54,7 +60,7 @@ namespace Wolf.Tests
 
                     var info = ServerInfo.FromJson(Json.ParseObject(new WebClient { Encoding = System.Text.Encoding.UTF8 }.DownloadString(run.Url + "/info")));
                     Assert.Equal("Волчья стая", info.Name);
-                    Assert.Equal("PvE", info.Note);
+                    Assert.Equal("PvE & \"друзья\"", info.Note);
                     Assert.Equal("Navezgane", info.World);
                     Assert.Equal(99, info.Slots);
                     Assert.Equal(26900, info.Port);
@@ -92,6 +98,7 @@ namespace Wolf.Tests
 
                     string mine = tmp.File("player/WolfLauncher.exe", "старый лаунчер");
                     Assert.True(LauncherUpdate.IsNewer(update, mine));
+                    Assert.True(LauncherUpdate.IsNewer(update, tmp.File("other/WolfLauncher.exe", new string('x', (int)update.size))));
                     string staged = LauncherUpdate.Download(update, mine, null, 5000);
                     Assert.True(LauncherUpdate.ApplyStaged(mine, staged, null));
                     Assert.Equal(update.sha, ChunkStore.HashOfFile(mine));

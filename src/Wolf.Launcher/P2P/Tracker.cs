@@ -35,7 +35,7 @@ namespace Wolf
                 foreach (var kv in peers)
                 {
                     if (kv.Value.seenUtc < cutoff) continue;
-                    if (hash != null && !string.IsNullOrEmpty(kv.Value.hash) && kv.Value.hash != hash) continue;
+                    if (!string.IsNullOrEmpty(hash) && !string.IsNullOrEmpty(kv.Value.hash) && kv.Value.hash != hash) continue;
                     if (selfKey != null && string.Equals(kv.Key, selfKey, StringComparison.OrdinalIgnoreCase)) continue;
                     list.Add(kv.Value);
                 }
@@ -71,7 +71,7 @@ namespace Wolf
             {
                 var obj = ctx.Method == "POST" ? Json.ParseObject(ctx.Body) : QueryAsObject(ctx);
                 var info = PeerInfo.FromJson(obj);
-                if (string.IsNullOrEmpty(info.ip) || info.port <= 0) info.ip = ctx.RemoteIp;
+                info.ip = ctx.RemoteIp;
                 Register(info);
                 var peerList = new List<object>();
                 foreach (var n in Neighbours(info.hash, info.ip + ":" + info.port, 25)) peerList.Add(n.ToJson());

@@ -352,9 +352,9 @@ namespace Wolf.Launcher
             int y = 8;
             y = PathRow(parent, y, "Папка игры", settings.GameRoot, delegate(string v)
             {
-                settings.GameRoot = v;
                 if (string.IsNullOrEmpty(settings.ModsDir) || settings.ModsDir == GamePaths.ClientModsDir(settings.GameRoot))
                     settings.ModsDir = GamePaths.ClientModsDir(v);
+                settings.GameRoot = v;
                 Save();
             });
 
@@ -469,7 +469,8 @@ namespace Wolf.Launcher
 
         private void Save()
         {
-            settings.Save(settingsFile);
+            try { settings.Save(settingsFile); }
+            catch (Exception ex) { log.Add("настройки не сохранены: " + ex.Message); }
         }
 
         private void LoadState()
@@ -629,7 +630,7 @@ namespace Wolf.Launcher
             }
             if (string.IsNullOrEmpty(settings.ModsDir))
             {
-                MessageBox.Show(this, "Не найдена папка Mods. Укажите её в настройках.", "WolfLauncher", MessageBoxButtons.OK, MessageBoxIcon.Warning);
+                if (interactive) MessageBox.Show(this, "Не найдена папка Mods. Укажите её в настройках.", "WolfLauncher", MessageBoxButtons.OK, MessageBoxIcon.Warning);
                 return;
             }
             syncing = true;
@@ -738,13 +739,15 @@ namespace Wolf.Launcher
                         return;
                     }
 
-                    // Лишние папки убираются до сверки результата, чтобы на клиенте не
-                    // оставались аддоны, которых на сервере нет. Каждая папка логируется
-                    // отдельно, чтобы было видно, что именно ушло.
-                    List<string> moved = engine.RemoveObsolete(delegate(string name)
-                    {
-                        log.Add("удалён лишний мод: " + name);
-                    });
+                    // Лишние папки убираются до сверки результата (при новых файлах — лишь
+                    // после согласия игрока), чтобы на клиенте не оставались аддоны, которых
+                    // на сервере нет. Каждая папка логируется отдельно, чтобы было видно, что именно ушло.
+                    List<string> moved = new List<string>();
+                    if (changed.Count == 0 || settings.AcceptedRules)
+                        moved = engine.RemoveObsolete(delegate(string name)
+                        {
+                            log.Add("удалён лишний мод: " + name);
+                        });
                     if (moved.Count > 0) log.Add("лишних модов убрано: " + moved.Count + " (перенесены в disabled_mods)");
 
                     if (changed.Count == 0)
@@ -766,11 +769,11 @@ namespace Wolf.Launcher
 
                     if (!settings.AcceptedRules)
                     {
-                        DialogResult ask = MessageBox.Show(this,
+                        DialogResult ask = (DialogResult)Invoke((Func<DialogResult>)delegate { return MessageBox.Show(this,
                             "Сервер предлагает набор модов (" + changed.Count + " файлов, " + GamePaths.HumanSize(needBytes) + ").\n\n" +
                             "Моды будут скачаны в папку:\n" + settings.ModsDir + "\n\n" +
                             "Продолжить?",
-                            "Синхронизация модов", MessageBoxButtons.OKCancel, MessageBoxIcon.Information);
+                            "Синхронизация модов", MessageBoxButtons.OKCancel, MessageBoxIcon.Information); });
                         if (ask != DialogResult.OK)
                         {
                             SetState("синхронизация отменена", Theme.TextDim);

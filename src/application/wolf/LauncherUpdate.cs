@@ -67,7 +67,8 @@ namespace Wolf
         }
 
         /// <summary>
-        /// Свежее ли лаунчера: сравнивается размер своего файла с размером из launcher.json.
+        /// Свежее ли лаунчера: сравнивается размер своего файла с размером из launcher.json,
+        /// при равном размере — хэш.
         /// </summary>
         public static bool IsNewer(Info info, string exePath)
         {
@@ -76,9 +77,9 @@ namespace Wolf
             {
                 long local = new FileInfo(exePath).Length;
                 if (local != info.size) return true; // размер разный - точно другая сборка
+                return !string.Equals(ChunkStore.HashOfFile(exePath), info.sha, StringComparison.OrdinalIgnoreCase);
             }
             catch { return false; }
-            return false;
         }
 
         /// <summary>

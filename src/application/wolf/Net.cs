@@ -112,13 +112,13 @@ namespace Wolf
             {
                 string path = Normalize(ctx.Path);
                 HttpHandler handler;
-                if (!routes.TryGetValue(path, out handler))
-                {
-                    // префиксное совпадение: /files/123/face.png
-                    lock (routes)
+                lock (routes)
+                    if (!routes.TryGetValue(path, out handler))
+                    {
+                        // префиксное совпадение: /files/123/face.png
                         foreach (var kv in routes)
                             if (path.StartsWith(kv.Key + "/", StringComparison.OrdinalIgnoreCase)) { handler = kv.Value; break; }
-                }
+                    }
                 if (handler == null) { ctx.NotFound(); return; }
                 handler(ctx);
             }
@@ -246,14 +246,17 @@ namespace Wolf
 
             if (contentLength > 0)
             {
-                ctx.body = new byte[contentLength];
+                var received = new MemoryStream();
+                byte[] buf = new byte[64 * 1024];
                 int read = 0;
                 while (read < contentLength)
                 {
-                    int n = ns.Read(ctx.body, read, contentLength - read);
+                    int n = ns.Read(buf, 0, Math.Min(buf.Length, contentLength - read));
                     if (n <= 0) break;
+                    received.Write(buf, 0, n);
                     read += n;
                 }
+                ctx.body = received.ToArray();
             }
 
             return ctx;

@@ -160,7 +160,9 @@ namespace Wolf
             if (we != null)
             {
                 var http = we.Response as HttpWebResponse;
-                return http == null || (int)http.StatusCode >= 500;
+                bool retry = http == null || (int)http.StatusCode >= 500;
+                if (we.Response != null) we.Response.Close();
+                return retry;
             }
             return ex is IOException;
         }

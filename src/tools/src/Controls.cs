@@ -345,10 +345,12 @@ namespace Wolf
             {
                 if (face != null)
                 {
-                    Region oldClip = g.Clip;
-                    g.SetClip(rp);
-                    g.DrawImage(face, body);
-                    g.Clip = oldClip;
+                    using (Region oldClip = g.Clip)
+                    {
+                        g.SetClip(rp);
+                        g.DrawImage(face, body);
+                        g.Clip = oldClip;
+                    }
                 }
                 else
                 {

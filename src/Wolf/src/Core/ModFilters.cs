@@ -194,7 +194,7 @@ namespace Wolf
 
         /// <summary>
         /// Пользовательские исключения. Строка = имя папки, путь, или glob
-        /// со «*» — если в строке есть «*» или «?», это file-pattern.
+        /// со «*» — если в строке есть «*», «?» или разделитель пути, это file-pattern.
         /// </summary>
         public bool LoadExtraFileList(string path)
         {
@@ -206,7 +206,7 @@ namespace Wolf
                 {
                     string line = raw.Trim();
                     if (line.Length == 0 || line.StartsWith("#")) continue;
-                    if (line.Contains("*") || line.Contains("?")) AddFilePattern(line);
+                    if (line.Contains("*") || line.Contains("?") || line.Contains("/") || line.Contains("\\")) AddFilePattern(line);
                     else if (excludedMods.Add(line)) n++;
                 }
                 if (n > 0) sources.Add("exclude.txt: " + n + " модов");

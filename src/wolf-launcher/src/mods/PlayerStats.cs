@@ -96,6 +96,7 @@ namespace Wolf
             {
                 s.active = false;
                 if (s.leftUtc == DateTime.MinValue) s.leftUtc = s.lastSeenUtc;
+                p.TotalSeconds += (long)s.Duration(s.leftUtc).TotalSeconds;
             }
             return p;
         }

@@ -101,7 +101,7 @@ namespace Wolf
                     string body = Http.PostForm(VkMethodUrl, VkFields(VkToken, VkPeer, text, rid, VkVersion), 10000);
                     var d = Json.ParseObject(body);
                     var err = Json.Obj(d, "error");
-                    if (d != null && d.ContainsKey("error")) parts.Add("vk: " + Json.Str(err, "error_msg", "код " + Json.Int(err, "error_code", 0)));
+                    if (d == null || d.ContainsKey("error")) parts.Add("vk: " + Json.Str(err, "error_msg", "код " + Json.Int(err, "error_code", 0)));
                     else sent = true;
                 }
                 catch (Exception e) { parts.Add("vk: " + e.Message); }
@@ -121,10 +121,13 @@ namespace Wolf
 
         void StartWorker()
         {
-            if (running) return;
-            running = true;
-            worker = new Thread(Loop) { IsBackground = true, Name = "Notifier" };
-            worker.Start();
+            lock (gate)
+            {
+                if (running) return;
+                running = true;
+                worker = new Thread(Loop) { IsBackground = true, Name = "Notifier" };
+                worker.Start();
+            }
         }
 
         void Loop()
@@ -143,7 +146,7 @@ namespace Wolf
         {
             running = false;
             signal.Set();
-            try { if (worker != null) worker.Join(1000); } catch { }
+            try { if (worker == null || worker.Join(1000)) signal.Close(); } catch { }
         }
     }
 }
