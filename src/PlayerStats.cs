@@ -124,8 +124,8 @@ namespace Wolf
                 string key = KeyOf(p);
                 if (string.IsNullOrEmpty(key)) continue;
                 seen.Add(key);
-                var now = Sessions.Find(x => x.active && string.Equals(x.key, key, StringComparison.OrdinalIgnoreCase));
-                if (now == null)
+                var current = Sessions.Find(x => x.active && string.Equals(x.key, key, StringComparison.OrdinalIgnoreCase));
+                if (current == null)
                 {
                     bool known = Sessions.Any(x => string.Equals(x.key, key, StringComparison.OrdinalIgnoreCase));
                     var s = new PlayerSession
@@ -140,12 +140,12 @@ namespace Wolf
                 }
                 else
                 {
-                    if (!string.Equals(now.name, p.Name, StringComparison.Ordinal) ||
-                        !string.Equals(now.steamId, p.SteamId, StringComparison.Ordinal))
+                    if (!string.Equals(current.name, p.Name, StringComparison.Ordinal) ||
+                        !string.Equals(current.steamId, p.SteamId, StringComparison.Ordinal))
                     {
-                        now.name = p.Name; now.steamId = p.SteamId; changed = true;
+                        current.name = p.Name; current.steamId = p.SteamId; changed = true;
                     }
-                    now.lastSeenUtc = nowUtc;
+                    current.lastSeenUtc = nowUtc;
                 }
             }
             // Кого в списке нет — вышли. Точного времени нет: считаем, что ушли

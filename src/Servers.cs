@@ -82,9 +82,9 @@ namespace Wolf {
                         string dir = null;
                         try { dir = Path.GetDirectoryName(p.MainModule.FileName); } catch { }
                         if (!string.IsNullOrEmpty(Root) && !string.IsNullOrEmpty(dir)) {
-                            string ours = Path.GetFullPath(dir).TrimEnd('\\');
+                            string processDir = Path.GetFullPath(dir).TrimEnd('\\');
                             string target = Path.GetFullPath(Root).TrimEnd('\\');
-                            if (!string.Equals(ours, target, StringComparison.OrdinalIgnoreCase)) {
+                            if (!string.Equals(processDir, target, StringComparison.OrdinalIgnoreCase)) {
                                 continue;
                             }
                         }

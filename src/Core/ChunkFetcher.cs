@@ -54,14 +54,14 @@ namespace Wolf
             tally.transfer = OnTransfer;
             tally.log = OnEvent;
 
-            string httpOk = string.IsNullOrEmpty(httpBase) ? null : httpBase.TrimEnd('/');
+            string httpUrl = string.IsNullOrEmpty(httpBase) ? null : httpBase.TrimEnd('/');
             List<PeerInfo> livePeers = peers == null
                 ? new List<PeerInfo>()
                 : peers.Take(3).ToList();
 
             var httpWanted = new List<ChunkRef>(missing);
             var peerChunks = new List<ChunkRef>();
-            bool hasHttp = httpOk != null;
+            bool hasHttp = httpUrl != null;
 
             if (livePeers.Count > 0 && missing.Count > 0)
             {
@@ -102,15 +102,15 @@ namespace Wolf
                 peerThread.Start();
             }
 
-            var httpLeft = httpOk == null
+            var httpLeft = httpUrl == null
                 ? new List<ChunkRef>(httpWanted)
-                : FromHttp(httpWanted, httpOk, tally);
+                : FromHttp(httpWanted, httpUrl, tally);
 
             if (peerThread != null) peerThread.Join();
 
             lock (peerGate) httpLeft.AddRange(peerLeft);
-            if (httpLeft.Count > 0 && !cancelled && httpOk != null)
-                httpLeft = FromHttp(httpLeft, httpOk, tally);
+            if (httpLeft.Count > 0 && !cancelled && httpUrl != null)
+                httpLeft = FromHttp(httpLeft, httpUrl, tally);
 
             if (cancelled) return false;
             return missing.All(c => store.Has(c.sha, c.size));

@@ -397,8 +397,8 @@ namespace Wolf.Launcher
             parent.Controls.Add(peerInfo);
             y += 26;
 
-            Button lib = Theme.Button("Открыть папку настроек", 12, y, 220, 30, delegate { OpenFolder(Path.GetDirectoryName(settingsFile)); }, false);
-            parent.Controls.Add(lib);
+            Button openSettings = Theme.Button("Открыть папку настроек", 12, y, 220, 30, delegate { OpenFolder(Path.GetDirectoryName(settingsFile)); }, false);
+            parent.Controls.Add(openSettings);
             Button vk = Theme.Button("Группа ВК", 242, y, 130, 30, delegate { OpenVk(); }, false);
             parent.Controls.Add(vk);
             Button detect = Theme.Button("Найти игру заново", 382, y, 190, 30, delegate
@@ -716,17 +716,17 @@ namespace Wolf.Launcher
                         {
                             string version;
                             manifest.modVersions.TryGetValue(dir, out version);
-                            bool busy = false;
+                            bool outdated = false;
                             foreach (string rel in changedRel)
-                                if (rel.StartsWith(dir + "/", StringComparison.OrdinalIgnoreCase)) { busy = true; break; }
+                                if (rel.StartsWith(dir + "/", StringComparison.OrdinalIgnoreCase)) { outdated = true; break; }
                             long bytes; sizes.TryGetValue(dir, out bytes);
                             ListViewItem item = new ListViewItem(new string[] {
                                 dir,
                                 string.IsNullOrEmpty(version) ? "—" : version,
-                                busy ? "нужно обновить" : "актуален",
+                                outdated ? "нужно обновить" : "актуален",
                                 GamePaths.HumanSize(bytes)
                             });
-                            item.ForeColor = busy ? Theme.Warn : Theme.Text;
+                            item.ForeColor = outdated ? Theme.Warn : Theme.Text;
                             modList.Items.Add(item);
                         }
                         lblModsCount.Text = "модов: " + manifest.loadOrder.Count + "   файлов: " + manifest.files.Count + "   хэш: " + manifest.ContentHash;
