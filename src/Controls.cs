@@ -369,7 +369,7 @@ namespace Wolf
                 }
                 if (!Enabled)
                 {
-                    using (SolidBrush db = new SolidBrush(Color.FromArgb(GlowAlpha, 24, 26, 31)))
+                    using (SolidBrush db = new SolidBrush(Color.FromArgb(GlowAlpha, Theme.Bg)))
                         g.FillPath(db, rp);
                 }
                 using (Pen border = new Pen(BorderColor, 1.4f))

@@ -129,7 +129,6 @@ namespace Wolf
             if (string.IsNullOrEmpty(exePath) || string.IsNullOrEmpty(staging)) return false;
             if (!File.Exists(exePath) || !File.Exists(staging)) return false;
 
-            string dir = Path.GetDirectoryName(exePath);
             string oldFile = exePath + OldSuffix;
 
             try

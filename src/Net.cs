@@ -220,8 +220,7 @@ namespace Wolf
             {
                 ctx.Path = UrlDecode(target.Substring(0, q));
                 ctx.RawQuery = target.Substring(q + 1);
-                string qs = ctx.RawQuery;
-                foreach (string pair in qs.Split('&'))
+                foreach (string pair in ctx.RawQuery.Split('&'))
                 {
                     if (pair.Length == 0) continue;
                     int e = pair.IndexOf('=');

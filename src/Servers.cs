@@ -134,8 +134,7 @@ namespace Wolf {
             sessions++;
             lastStartUtc = DateTime.UtcNow;
 
-            bool terminalFlag = false;
-            bool ok = proc.Start(exe, args.ToString(), Root, true, terminalFlag);
+            bool ok = proc.Start(exe, args.ToString(), Root, true, false);
             if (!ok) {
                 lock (gate) { wantRunning = false; }
                 if (OnEvent != null) OnEvent("не удалось запустить сервер");
